@@ -110,6 +110,13 @@ internal static partial class NativeMethods
 
     // Model
 
+    /// <summary>
+    /// The path is marshalled as UTF-8. On success the caller owns the model and frees it through
+    /// ModelFree.
+    /// </summary>
+    [LibraryImport(LibName, EntryPoint = "transcribe_model_load", StringMarshalling = StringMarshalling.Utf8)]
+    public static partial Status ModelLoad(string path, nint @params, out nint model);
+
     [LibraryImport(LibName, EntryPoint = "transcribe_model_device", StringMarshalling = StringMarshalling.Utf8)]
     public static partial nint ModelDevice(nint model);
 

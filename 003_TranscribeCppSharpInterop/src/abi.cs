@@ -7,6 +7,20 @@ namespace TranscribeCppSharp.Interop;
 /// Every enum here is int-backed with explicit values. The number is what crosses the boundary, so
 /// renumbering a member changes its meaning to the native code.
 /// </summary>
+/// <summary>
+/// What every fallible native call returns. Only StatusOk is success; transcribe_status_string
+/// gives the message for each value.
+/// </summary>
+public enum Status : int
+{
+    StatusOk = 0,
+    StatusInvalidArgument = 1,
+    StatusIoError = 2,
+    StatusInvalidModel = 3,
+    StatusUnsupported = 4,
+    StatusOutOfRange = 5,
+}
+
 public enum TimestampKind : int
 {
     TimestampsNone = 0,
