@@ -23,11 +23,12 @@ internal static class RoleCommands
         TextWriter w)
     {
         var generated = DateTime.Now;
-        var pcm = source.ReadWindow(0, (int)Math.Min(source.LengthSamples, int.MaxValue));
+        // VadWindowing reads its own windows, so only diarize and langid take the whole source.
+        float[] Whole() => source.ReadWindow(0, (int)Math.Min(source.LengthSamples, int.MaxValue));
         if ((model.Roles & Role.RoleDiarize) != 0)
         {
             using var session = model.CreateDiarizeSession();
-            RoleReportWriter.WriteDiarize(w, format, audioPath, modelLabel, source.Duration, session.Run(pcm), generated);
+            RoleReportWriter.WriteDiarize(w, format, audioPath, modelLabel, source.Duration, session.Run(Whole()), generated);
         }
         else if ((model.Roles & Role.RoleLangid) != 0)
         {
@@ -35,7 +36,7 @@ internal static class RoleCommands
             string[]? allowed = language == "auto"
                 ? null
                 : language.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
-            RoleReportWriter.WriteLangId(w, format, audioPath, modelLabel, source.Duration, session.Run(pcm, allowed), generated);
+            RoleReportWriter.WriteLangId(w, format, audioPath, modelLabel, source.Duration, session.Run(Whole(), allowed), generated);
         }
         else
         {
