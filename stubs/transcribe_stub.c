@@ -221,11 +221,11 @@ static double run_pitch(const float *pcm, int n, const run *r)
     return 10.0 * round(hz / 10.0);
 }
 
-/* Splits pcm into speech runs; probs, if given, receives one probability a frame. Runs of like
- * pitch (within 10%) share a speaker id, numbered from 0 in order of first appearance. */
+/* Splits pcm into speech runs, each with its pitch; probs, if given, receives one probability a
+ * frame. */
 static int find_runs(const float *pcm, int n, double threshold, float *probs, run **out)
 {
-    int frames = (n + FRAME - 1) / FRAME, count = 0, speakers = 0;
+    int frames = (n + FRAME - 1) / FRAME, count = 0;
     run *runs = calloc(frames / 2 + 1, sizeof *runs);
     for (int f = 0; runs && f < frames; f++) {
         double p = frame_probability(pcm, n, f);
@@ -237,15 +237,8 @@ static int find_runs(const float *pcm, int n, double threshold, float *probs, ru
         else if (speech)
             runs[count - 1].f1 = f + 1;
     }
-    for (int i = 0; i < count; i++) {
+    for (int i = 0; i < count; i++)
         runs[i].pitch = run_pitch(pcm, n, &runs[i]);
-        runs[i].speaker = -1;
-        for (int j = 0; j < i && runs[i].speaker < 0; j++)
-            if (fabs(runs[i].pitch - runs[j].pitch) <= 0.1 * fmax(runs[i].pitch, runs[j].pitch))
-                runs[i].speaker = runs[j].speaker;
-        if (runs[i].speaker < 0)
-            runs[i].speaker = speakers++;
-    }
     *out = runs;
     return count;
 }
@@ -269,6 +262,8 @@ typedef struct {
     int n_candidates;
     langid_candidate candidates[32];
     float allowed_mass;
+    int n_voices;
+    double voices[256];      /* the pitch of each speaker met over the session's life */
 } session;
 
 static void session_clear(session *s)
@@ -319,6 +314,17 @@ static int analyse(session *s, const float *pcm, int n, double threshold, bool k
     s->n_frames = (n + FRAME - 1) / FRAME;
     s->probs = keep_probs ? calloc(s->n_frames, sizeof *s->probs) : NULL;
     s->n_runs = find_runs(pcm, n, threshold, s->probs, &s->runs);
+    /* Runs of like pitch (within 10%) share a speaker id, numbered from 0 in order of first
+     * appearance in the session, so that ids hold across the windows of one file. */
+    for (int i = 0; i < s->n_runs; i++) {
+        double pitch = s->runs[i].pitch;
+        int k = 0;
+        while (k < s->n_voices && fabs(pitch - s->voices[k]) > 0.1 * fmax(pitch, s->voices[k]))
+            k++;
+        if (k == s->n_voices && k < 256)
+            s->voices[s->n_voices++] = pitch;
+        s->runs[i].speaker = k;
+    }
     return ST_OK;
 }
 

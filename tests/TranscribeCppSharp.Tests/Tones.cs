@@ -16,12 +16,14 @@ internal static class Tones
         foreach (var f in frequencies)
         {
             samples.AddRange(new short[Rate / 2]);
-            for (var i = 0; i < Rate; i++)
-                samples.Add((short)(16000 * Math.Sin(2 * Math.PI * f * i / Rate)));
+            samples.AddRange(Burst(f, 1));
         }
         samples.AddRange(new short[Rate / 2]);
         return samples.ToArray();
     }
+
+    internal static short[] Burst(double frequency, double seconds)
+        => Enumerable.Range(0, (int)(seconds * Rate)).Select(i => (short)(16000 * Math.Sin(2 * Math.PI * frequency * i / Rate))).ToArray();
 
     internal static float[] Pcm(params double[] frequencies) => Samples(frequencies).Select(s => s / 32768f).ToArray();
 
@@ -33,9 +35,11 @@ internal static class Tones
     }
 
     /// <summary>Writes a 16-bit PCM WAV of <paramref name="channels"/> identical channels.</summary>
-    internal static string Wav(string path, int channels, params double[] frequencies)
+    internal static string Wav(string path, int channels, params double[] frequencies) => Wav(path, channels, Samples(frequencies));
+
+    internal static string Wav(string path, int channels, short[] mono)
     {
-        var samples = Samples(frequencies).SelectMany(s => Enumerable.Repeat(s, channels)).ToArray();
+        var samples = mono.SelectMany(s => Enumerable.Repeat(s, channels)).ToArray();
         using var w = new BinaryWriter(File.Create(path));
         w.Write("RIFF"u8); w.Write(36 + samples.Length * 2); w.Write("WAVE"u8);
         w.Write("fmt "u8); w.Write(16); w.Write((short)1); w.Write((short)channels);

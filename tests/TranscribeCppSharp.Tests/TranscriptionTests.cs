@@ -53,10 +53,24 @@ public class TranscriptionTests
     public void Windows_shift_segment_times_and_keep_them_in_order(params string[] windowing)
     {
         var wav = Tones.Wav(Path.Combine(Path.GetTempPath(), "four-tones.wav"), 1, 300, 500, 700, 900);
-        var args = windowing.Select(a => a == "vad" ? Tones.Model("vad") : a);
+        var args = windowing.Select(a => a == "vad" ? Tones.Model("vad") : a).ToArray();
         var onePass = Cli.Run(wav, "--model", Asr, "--window", "0").Out;
         Assert.Equal(4, onePass.Split('\n', StringSplitOptions.RemoveEmptyEntries).Length);
         Assert.Equal(onePass, Cli.Run([wav, "--model", Asr, .. args]).Out);
+
+        // 880 Hz at 0.5-1.5 s, then 440 Hz from 4.0 s to 8.0 s, across window boundaries.
+        var crossing = Tones.Wav(
+            Path.Combine(Path.GetTempPath(), "crossing.wav"), 1, [.. Tones.Samples(880), .. new short[2 * Tones.Rate], .. Tones.Burst(440, 4), .. new short[Tones.Rate / 2]]);
+        var lines = Cli.Run([crossing, "--model", Asr, "--diarize", "on", .. args]).Out
+            .Split('\n', StringSplitOptions.RemoveEmptyEntries)
+            .Select(l => (Start: TimeSpan.Parse(l[1..13]).TotalSeconds, End: TimeSpan.Parse(l[17..29]).TotalSeconds, Text: l[31..]))
+            .ToList();
+        Assert.Equal("Speaker 0: tone 880 Hz", lines[0].Text);
+        var burst = lines[1..];
+        Assert.All(burst, l => Assert.Equal("Speaker 1: tone 440 Hz", l.Text));
+        Assert.Equal(4.0, burst[0].Start);
+        Assert.All(burst.Zip(burst.Skip(1)), p => Assert.True(p.Second.Start <= p.First.End));
+        Assert.Equal(8.0, burst[^1].End);
     }
 
     [Fact]

@@ -180,9 +180,10 @@ internal static class TranscribeCommand
 
     /// <summary>
     /// Runs each planned window through the session and shifts its segments by the window's
-    /// offset. Windows overlap, so a segment that starts before the last kept one ends is the
-    /// overlap heard again: it replaces that line when it covers it, and is dropped otherwise. The
-    /// lines stay in time order.
+    /// offset. Windows overlap, so a segment that starts before the last kept line ends may be that
+    /// speech heard again: it is dropped when it ends no later than that line, replaces the line
+    /// when it covers it whole, and is otherwise kept after it, as the part of the speech that ran
+    /// past the window's end. No speech is lost, and the lines stay in time order.
     /// </summary>
     private static List<TranscriptLine> TranscribeLines(Model model, PcmSource source, Options o, TextWriter stderr)
     {
@@ -207,8 +208,12 @@ internal static class TranscribeCommand
                     offsetMs + segment.Start.TotalMilliseconds, offsetMs + segment.End.TotalMilliseconds, segment.SpeakerId, segment.Text);
                 if (lines.Count == 0 || line.StartMs >= lines[^1].EndMs)
                     lines.Add(line);
-                else if (line.StartMs <= lines[^1].StartMs && line.EndMs > lines[^1].EndMs)
+                else if (line.EndMs <= lines[^1].EndMs)
+                    continue; // heard again inside the overlap
+                else if (line.StartMs <= lines[^1].StartMs)
                     lines[^1] = line; // the same speech, heard whole where the last window cut it
+                else
+                    lines.Add(line); // the speech ran on past the last window's end
             }
         }
         return lines;
@@ -233,7 +238,8 @@ internal static class TranscribeCommand
         var speech = VadWindowing.Run(vad, source, o.WindowSeconds).Segments
             .Select(s => new SpeechInterval(s.StartSample, s.EndSample))
             .ToList();
-        return SpeechWindows.Plan(speech, total, o.WindowSeconds > 0 ? o.WindowSeconds * 1000 : LongestSpeechWindowMs);
+        var windowMs = o.WindowSeconds > 0 ? Math.Min(o.WindowSeconds * 1000, LongestSpeechWindowMs) : LongestSpeechWindowMs;
+        return SpeechWindows.Plan(speech, total, windowMs);
     }
 
     private static void WriteTranscript(TextWriter w, Options o, PcmSource source, string label, List<TranscriptLine> lines)
