@@ -23,7 +23,7 @@
 
 enum { ST_OK, ST_INVALID_ARGUMENT, ST_IO_ERROR, ST_INVALID_MODEL, ST_UNSUPPORTED, ST_OUT_OF_RANGE };
 enum { ROLE_ASR = 1, ROLE_DIARIZE = 2, ROLE_LANGID = 4, ROLE_VAD = 8 };
-enum { LOG_INFO = 1, LOG_WARN = 2, LOG_ERROR = 3 };
+enum { LOG_INFO = 1, LOG_ERROR = 3 };
 enum { DIARIZE_ON = 2 };
 
 #define RATE 16000
@@ -107,16 +107,6 @@ EXPORT size_t transcribe_abi_struct_size(int which)
     switch (which) {
     case 0: return sizeof(model_load_params);
     case 2: return sizeof(run_params);
-    case 6: return sizeof(segment);
-    case 13: return sizeof(device_info);
-    case 14: return sizeof(speaker_segment);
-    case 21: return sizeof(langid_params);
-    case 22: return sizeof(langid_result);
-    case 23: return sizeof(langid_candidate);
-    case 24: return sizeof(vad_info);
-    case 26: return sizeof(vad_params);
-    case 27: return sizeof(vad_result);
-    case 28: return sizeof(vad_segment);
     default: return 0;
     }
 }
@@ -253,7 +243,6 @@ static int64_t frame_ms(int frame, int n)
 
 typedef struct {
     const model *model;
-    unsigned role;
     int n_samples, n_runs, n_frames;
     run *runs;
     float *probs;
@@ -292,7 +281,6 @@ static int session_open(const model *m, unsigned role, session **out)
     if (!s)
         return ST_INVALID_ARGUMENT;
     s->model = m;
-    s->role = role;
     *out = s;
     return ST_OK;
 }

@@ -27,12 +27,20 @@ public static class Log
 
     /// <summary>
     /// Installs <paramref name="sink"/> as the receiver of every native log message; null clears
-    /// it.
+    /// it. Without a loadable library there is nothing to log, so nothing is installed and the
+    /// library's next call reports why.
     /// </summary>
     public static void Configure(Action<LogLevel, string>? sink)
     {
         LogCallback? callback = sink is null ? null : (level, message, _) => sink((LogLevel)(int)level, message);
-        NativeMethods.LogSet(callback!, 0);
+        try
+        {
+            NativeMethods.LogSet(callback!, 0);
+        }
+        catch (Exception e) when (e is DllNotFoundException or BadImageFormatException or EntryPointNotFoundException)
+        {
+            return;
+        }
         s_callback = callback;
     }
 }

@@ -4,10 +4,6 @@ using System.Runtime.InteropServices;
 namespace TranscribeCppSharp.Interop;
 
 /// <summary>
-/// Every enum here is int-backed with explicit values. The number is what crosses the boundary, so
-/// renumbering a member changes its meaning to the native code.
-/// </summary>
-/// <summary>
 /// What every fallible native call returns. Only StatusOk is success; transcribe_status_string
 /// gives the message for each value.
 /// </summary>
@@ -21,6 +17,10 @@ public enum Status : int
     StatusOutOfRange = 5,
 }
 
+/// <summary>
+/// Every enum here is int-backed with explicit values. The number is what crosses the boundary, so
+/// renumbering a member changes its meaning to the native code.
+/// </summary>
 public enum TimestampKind : int
 {
     TimestampsNone = 0,

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Text.Json;
 using TranscribeCppSharp.Audio;
 using TranscribeCppSharp.Models;
@@ -26,6 +27,35 @@ public class CommandTests
         Assert.True(root.GetProperty("ok").GetBoolean());
         Assert.Equal(["tool", "native", "abi", "ffmpeg", "ffplay", "backends", "cache", "privacy"],
             root.GetProperty("checks").EnumerateArray().Select(c => c.GetProperty("name").GetString()));
+    }
+
+    [Fact]
+    public void Doctor_without_the_native_library_reports_it_failed_and_runs_the_other_checks()
+    {
+        // The program's own files, copied without libtranscribe.so.
+        var copy = Directory.CreateTempSubdirectory("cli-without-native").FullName;
+        var files = Directory.GetFiles(AppContext.BaseDirectory, "TranscribeCppSharp.Cli*");
+        foreach (var file in files.Append(Path.Combine(AppContext.BaseDirectory, "TranscribeCppSharp.dll")))
+            File.Copy(file, Path.Combine(copy, Path.GetFileName(file)));
+        (int Exit, string Out) Doctor(params string[] args)
+        {
+            var start = new ProcessStartInfo(Path.Combine(copy, "TranscribeCppSharp.Cli"), args) { RedirectStandardOutput = true };
+            using var doctor = Process.Start(start)!;
+            var stdout = doctor.StandardOutput.ReadToEnd();
+            doctor.WaitForExit();
+            return (doctor.ExitCode, stdout);
+        }
+
+        var (exit, text) = Doctor("doctor");
+        Assert.Equal(1, exit);
+        Assert.Contains("fail  native    not found; add the TranscribeCppSharp.Native package", text);
+        Assert.Contains("ok    privacy", text);
+
+        var (jsonExit, json) = Doctor("doctor", "--json");
+        Assert.Equal(1, jsonExit);
+        var checks = JsonDocument.Parse(json).RootElement.GetProperty("checks").EnumerateArray().ToList();
+        Assert.Equal(["tool", "native", "ffmpeg", "ffplay", "backends", "cache", "privacy"], checks.Select(c => c.GetProperty("name").GetString()));
+        Assert.Equal("fail", checks[1].GetProperty("status").GetString());
     }
 
     [Fact]

@@ -25,8 +25,6 @@ internal static class Tones
     internal static short[] Burst(double frequency, double seconds)
         => Enumerable.Range(0, (int)(seconds * Rate)).Select(i => (short)(16000 * Math.Sin(2 * Math.PI * frequency * i / Rate))).ToArray();
 
-    internal static float[] Pcm(params double[] frequencies) => Samples(frequencies).Select(s => s / 32768f).ToArray();
-
     internal static byte[] Bytes(short[] samples)
     {
         var bytes = new byte[samples.Length * 2];
