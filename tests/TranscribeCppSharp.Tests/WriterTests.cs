@@ -66,6 +66,7 @@ public class WriterTests
             [new AudioWindow(11200, 41600), new(195200, 480000), new(659200, 480000), new(1123200, 81600)],
             SpeechWindows.Plan(speech, 1300000, 30000));
         Assert.Throws<ArgumentOutOfRangeException>(() => SpeechWindows.Plan(speech, 1300000, 1000));
+        Assert.Equal([new AudioWindow(11200, 41600), new(195200, 1009600)], SpeechWindows.Plan(speech, 1300000, 200000));
     }
 
     [Fact]

@@ -21,9 +21,6 @@ internal static class TranscribeCommand
                TranscribeCppSharp.Cli --remove-model <alias>
         """;
 
-    /// <summary>With --vad-model and a window of 0, the longest window that SpeechWindows can plan.</summary>
-    private const int LongestSpeechWindowMs = int.MaxValue / PcmSource.SampleRate;
-
     private static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = true };
 
     internal static string ToolVersion => "TranscribeCppSharp " + typeof(TranscribeCommand).Assembly.GetName().Version!.ToString(3);
@@ -238,8 +235,7 @@ internal static class TranscribeCommand
         var speech = VadWindowing.Run(vad, source, o.WindowSeconds).Segments
             .Select(s => new SpeechInterval(s.StartSample, s.EndSample))
             .ToList();
-        var windowMs = o.WindowSeconds > 0 ? Math.Min(o.WindowSeconds * 1000, LongestSpeechWindowMs) : LongestSpeechWindowMs;
-        return SpeechWindows.Plan(speech, total, windowMs);
+        return SpeechWindows.Plan(speech, total, o.WindowSeconds > 0 ? o.WindowSeconds * 1000 : int.MaxValue);
     }
 
     private static void WriteTranscript(TextWriter w, Options o, PcmSource source, string label, List<TranscriptLine> lines)

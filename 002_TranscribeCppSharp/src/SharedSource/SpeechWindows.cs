@@ -36,7 +36,7 @@ public static class SpeechWindows
         const int overlapMs = 1000;
         // Example: a 30000 ms window is 480000 samples. With the 16000-sample overlap, the stride
         // is 464000.
-        var maxSamples = maxWindowMs * SampleRate / 1000;
+        var maxSamples = maxWindowMs * (long)SampleRate / 1000;
         const int overlapSamples = overlapMs * SampleRate / 1000;
         var strideSamples = maxSamples - overlapSamples;
         // A non-positive stride would keep the cutting loop from ever advancing.
