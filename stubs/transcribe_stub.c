@@ -2,7 +2,7 @@
  * STAND-IN for the native speech library (libtranscribe.so), which cannot be had here.
  *
  * It holds only the exports that TranscribeCppSharp's managed API calls, with the structs laid
- * out as 003_TranscribeCppSharpInterop/src/abi.cs and AbiLayout.cs say. It recognises no speech:
+ * out as src/TranscribeCppSharp/Interop/abi.cs and AbiLayout.cs say. It recognises no speech:
  * every result is computed from the PCM it is given. A frame is 20 ms; a frame is speech when its
  * energy passes the threshold, and a run of speech frames is one segment. ASR names each run by
  * its pitch ("tone 440 Hz"), diarization groups runs of like pitch into speakers, language
