@@ -3,7 +3,6 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using TranscribeCppSharp.Interop;
 using TranscribeCppSharp.Models;
 
 namespace TranscribeCppSharp.Cli;
@@ -106,7 +105,7 @@ internal static class Doctor
             using var runParams = new RunParamsBuilder();
             using var loadParams = new ModelLoadParamsBuilder();
             checks.Add(new DoctorCheck("abi", DoctorStatus.Ok,
-                $"RunParams and ModelLoadParams match the native library"));
+                "RunParams and ModelLoadParams match the native library"));
         }
         catch (Exception e) when (e is InvalidOperationException or TranscribeException)
         {

@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.IO;
 using System.Text.Json;
-using TranscribeCppSharp.Interop;
 
 namespace TranscribeCppSharp.Cli;
 

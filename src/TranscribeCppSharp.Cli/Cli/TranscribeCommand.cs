@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.Text;
 using System.Text.Json;
 using TranscribeCppSharp.Audio;
 using TranscribeCppSharp.Interop;

@@ -102,7 +102,7 @@ public static class SpeechWindows
             {
                 // Example: a 1000000-sample segment with the 30 s window gives windows at 0,
                 // 464000 and 928000. The last one is 72000 samples long.
-                var length = Math.Min((long)maxSamples, segmentEnd - offset);
+                var length = Math.Min(maxSamples, segmentEnd - offset);
                 windows.Add(new AudioWindow((int)offset, (int)length));
                 // Stopping once the segment end is reached avoids a trailing window that would lie
                 // entirely inside the previous window's overlap.

@@ -1,4 +1,3 @@
-using System.Runtime.CompilerServices;
 using TranscribeCppSharp.Audio;
 
 namespace TranscribeCppSharp.SharedSource;

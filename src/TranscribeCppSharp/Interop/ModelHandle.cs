@@ -22,7 +22,7 @@ public sealed class ModelHandle : SafeHandle
     }
 
     /// <summary>
-    /// Wraps zero, so disposing it never reaches SessionFree.
+    /// Wraps zero, so disposing it never reaches ModelFree.
     /// </summary>
     public static readonly ModelHandle Null = new (IntPtr.Zero);
 

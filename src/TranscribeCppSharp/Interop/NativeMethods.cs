@@ -791,7 +791,7 @@ internal static partial class NativeMethods
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     private delegate nint NativeVersionFn();
 
-    private static string ReadNativeVersion(nint handle)
+    private static string? ReadNativeVersion(nint handle)
     {
         try
         {
@@ -802,7 +802,7 @@ internal static partial class NativeMethods
             // The returned native string is only decoded here, never freed. PtrToStringUTF8
             // returns null for a null pointer, so a library that reports no version is rejected
             // rather than accepted.
-            return Marshal.PtrToStringUTF8(Marshal.GetDelegateForFunctionPointer<NativeVersionFn>(fn)())!;
+            return Marshal.PtrToStringUTF8(Marshal.GetDelegateForFunctionPointer<NativeVersionFn>(fn)());
         }
         catch (Exception)
         {
